@@ -152,10 +152,8 @@ namespace AutoNetLoadPanel
                 var button = new System.Windows.Controls.Button { Content = label, MinWidth = 84, Height = 32, Padding = new Thickness(12, 0, 12, 0),
                     HorizontalContentAlignment = HorizontalAlignment.Center, Margin = new Thickness(8, 0, 0, 0), IsCancel = label == "取消" };
                 button.SetResourceReference(FrameworkElement.StyleProperty, "CapsuleButton");
-                // Captured per button, so the lambda does not read the loop variable. Cancel
-                // closes with false, the action button with true.
-                var accepted = label != "取消";
-                button.Click += (s, e) => window.DialogResult = accepted;
+                // Cancel closes with false, the action button with true.
+                button.Click += (s, e) => window.DialogResult = label != "取消";
                 actions.Children.Add(button);
             }
             stack.Children.Add(actions);
@@ -203,8 +201,7 @@ namespace AutoNetLoadPanel
         {
             try
             {
-                MethodInfo found = Original.GetMethod(method, BindingFlags.Public | BindingFlags.Static);
-                return found.Invoke(null, args);
+                return Original.GetMethod(method, BindingFlags.Public | BindingFlags.Static).Invoke(null, args);
             }
             catch (TargetInvocationException exception)
             {
